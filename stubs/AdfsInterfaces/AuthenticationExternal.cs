@@ -1,0 +1,74 @@
+// Stand-in for AD FS: the external authentication interfaces of Microsoft.IdentityServer.Web,
+// which only an AD FS server has. Just the members that the adapter and the host stand-in use.
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Security.Claims;
+
+namespace Microsoft.IdentityServer.Web.Authentication.External
+{
+    public interface IAuthenticationAdapter
+    {
+        IAuthenticationAdapterMetadata Metadata { get; }
+
+        IAdapterPresentation BeginAuthentication(Claim identityClaim, HttpListenerRequest request, IAuthenticationContext context);
+
+        bool IsAvailableForUser(Claim identityClaim, IAuthenticationContext context);
+
+        void OnAuthenticationPipelineLoad(IAuthenticationMethodConfigData configData);
+
+        void OnAuthenticationPipelineUnload();
+
+        IAdapterPresentation OnError(HttpListenerRequest request, ExternalAuthenticationException ex);
+
+        IAdapterPresentation TryEndAuthentication(IAuthenticationContext context, IProofData proofData, HttpListenerRequest request, out Claim[] claims);
+    }
+
+    public interface IAuthenticationAdapterMetadata
+    {
+        string AdminName { get; }
+        string[] AuthenticationMethods { get; }
+        int[] AvailableLcids { get; }
+        Dictionary<int, string> Descriptions { get; }
+        Dictionary<int, string> FriendlyNames { get; }
+        string[] IdentityClaims { get; }
+        bool RequiresIdentity { get; }
+    }
+
+    public interface IAdapterPresentation
+    {
+        string GetPageTitle(int lcid);
+    }
+
+    public interface IAdapterPresentationForm : IAdapterPresentation
+    {
+        string GetFormHtml(int lcid);
+
+        string GetFormPreRenderHtml(int lcid);
+    }
+
+    public interface IAuthenticationContext
+    {
+        string ContextId { get; }
+        int Lcid { get; }
+        Dictionary<string, object> Data { get; }
+    }
+
+    public interface IProofData
+    {
+    }
+
+    public interface IAuthenticationMethodConfigData
+    {
+    }
+
+    public class ExternalAuthenticationException : Exception
+    {
+        public ExternalAuthenticationException(string message, IAuthenticationContext context) : base(message)
+        {
+            Context = context;
+        }
+
+        public IAuthenticationContext Context { get; private set; }
+    }
+}

@@ -100,7 +100,7 @@ namespace Ixrivex.SDK {
 			// Construct API to use
 			return CreateBoundApi ()
 				.SelectMany(api => api.CreateAuthRequest(username, action, description, fingerPrint, ttl_seconds: messageTTLSeconds))
-				// then poll until request is answered
+				// then poll until request is answered or expired
 				.SelectMany(reqDescriptor => Poll(reqDescriptor, NewThreadScheduler.Default))
 				// take the single response
 				.SingleAsync();
@@ -185,8 +185,7 @@ namespace Ixrivex.SDK {
 
 		/// <summary>
 		/// Each subscription starts its own loop on the scheduler and reads the request every 2
-		/// seconds until an answer arrives or the subscription is disposed. Expiry alone does not
-		/// stop the loop, because only a non-null response_type emits a value.
+		/// seconds until an answer arrives, the request expires or the subscription is disposed.
 		/// </summary>
 		private IObservable<ApprovalRequestResponse> Poll(ApprovalRequest req, IScheduler scheduler)
 		{
@@ -204,9 +203,9 @@ namespace Ixrivex.SDK {
 
 								var reqStatus = await approvalRequestObservable.ToTask();
 
-								// A null response_type means the user has not answered yet, so the
-								// loop sleeps and reads again.
-								if ((reqStatus.response_type != null)) {
+								// A null response_type on a request that has not expired means the
+								// user has not answered yet, so the loop sleeps and reads again.
+								if ((reqStatus.response_type != null) || reqStatus.expired) {
 									o.OnNext (new ApprovalRequestResponse () {
 										ApprovalRejected = (reqStatus.response_type != null) ? reqStatus.response_type == "DenyRequest" : false,
 										ApprovalGranted = (reqStatus.response_type != null) ? reqStatus.response_type == "ApproveRequest" : false,

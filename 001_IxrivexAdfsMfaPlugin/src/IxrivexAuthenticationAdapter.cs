@@ -374,12 +374,11 @@ namespace IxrivexAdfsMfaPlugin
 
         public IAdapterPresentation OnError(HttpListenerRequest request, ExternalAuthenticationException ex)
         {
-            // AD FS can pass a null exception here. The tag handles that, but the message below
-            // reads ex.Message without a check.
+            // AD FS can pass a null exception here, so both the tag and the message check it.
             LogTag = ex != null && ex.Context != null ? ex.Context.ContextId : null;
 
             var presentationForm = new AdapterPresentation();
-            this.RegisterError(presentationForm, "MFA auth exception: " + ex.Message, 99, 1124, ex);
+            this.RegisterError(presentationForm, "MFA auth exception: " + (ex != null ? ex.Message : "none"), 99, 1124, ex);
 
             return presentationForm;
         }

@@ -206,6 +206,30 @@ namespace Tests
         }
 
         [Fact]
+        public void UnknownRequestGivesPage5642AtOnce()
+        {
+            Load(fixture.Api.Url);
+            var context = new AuthenticationContext(1033);
+            Begin(context, "alice");
+            context.Data["NtkAuthUuid"] = Guid.NewGuid().ToString();
+
+            Assert.Contains("5642", TryEnd(context));
+        }
+
+        [Fact]
+        public void RegistrationNamesEveryLanguage()
+        {
+            var metadata = adapter.Metadata;
+
+            Assert.Equal(new[] { 1033, new System.Globalization.CultureInfo("lv").LCID }, metadata.AvailableLcids);
+            Assert.All(metadata.AvailableLcids, lcid => {
+                Assert.NotEmpty(metadata.FriendlyNames[lcid]);
+                Assert.NotEmpty(metadata.Descriptions[lcid]);
+            });
+            Assert.Equal("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/upn", Assert.Single(metadata.IdentityClaims));
+        }
+
+        [Fact]
         public void ThirdFailedCheckInARowGivesPage5642()
         {
             var down = new TestApi("alice");

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http;
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
+using System.Threading.Tasks;
 using Ixrivex.SDK;
 using Refit;
 using Xunit;
@@ -116,11 +117,11 @@ namespace Tests
         }
 
         [Fact]
-        public void WrapApiExceptionRewritesOnlyItsStatus()
+        public async Task WrapApiExceptionRewritesOnlyItsStatus()
         {
             var request = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1/");
-            var serverError = ApiException.Create(request, HttpMethod.Post, new HttpResponseMessage(HttpStatusCode.InternalServerError), new RefitSettings()).Result;
-            var forbidden = ApiException.Create(request, HttpMethod.Post, new HttpResponseMessage(HttpStatusCode.Forbidden), new RefitSettings()).Result;
+            var serverError = await ApiException.Create(request, HttpMethod.Post, new HttpResponseMessage(HttpStatusCode.InternalServerError), new RefitSettings());
+            var forbidden = await ApiException.Create(request, HttpMethod.Post, new HttpResponseMessage(HttpStatusCode.Forbidden), new RefitSettings());
 
             var wrapped = Assert.Throws<ServerErrorException>(() =>
                 Observable.Throw<string>(serverError).WrapApiException<string, ServerErrorException>(500, "Server error.").Wait());

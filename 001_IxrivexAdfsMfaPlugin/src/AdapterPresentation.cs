@@ -38,26 +38,26 @@ namespace IxrivexAdfsMfaPlugin
 
         public string GetMessage(string Msgkey)
         {
-            string bMsg = string.Empty;
+            string message = string.Empty;
             try
             {
                 // Stays null until SetCulture runs. A null culture makes the resource manager use
                 // the current UI culture.
-                bMsg = resMgr.GetString(Msgkey, this.cultureSetting); // Try locale text
+                message = resMgr.GetString(Msgkey, this.cultureSetting); // Try locale text
             }
             catch
             {
                 // The fallback runs only when the first lookup throws. A lookup that returns null
                 // without throwing goes straight to the key fallback below.
-                bMsg = resMgr.GetString(Msgkey, this.defaultCulture); // Fall back to English
+                message = resMgr.GetString(Msgkey, this.defaultCulture); // Fall back to English
             }
-            if (string.IsNullOrEmpty(bMsg))
+            if (string.IsNullOrEmpty(message))
             {
                 // A missing text shows its own key rather than an empty line, so a gap in the
                 // resources stays visible on the page.
-                bMsg = Msgkey;
+                message = Msgkey;
             }
-            return bMsg;
+            return message;
         }
 
         public void SetStatus(string statusMsg)
@@ -89,17 +89,17 @@ namespace IxrivexAdfsMfaPlugin
         /// </summary>
         public string GetFormHtml(int lcid)
         {
-            string headerstandardMessge;
+            string formTemplate;
             string strData;
             // Replace design template with parameters
-            headerstandardMessge = resMgr.GetString("FormTemplate", this.defaultCulture);
+            formTemplate = resMgr.GetString("FormTemplate", this.defaultCulture);
 
             // Progress display is hidden if final or failed. No more loading icons.
             bool enableSpinner = (!this.isPermanentFailure && !this.isFinalStatus);
 
             // Both placeholders follow the same flag. The template shows the spinner and the page
             // script keeps waiting only while neither an error nor a final status is set.
-            strData = headerstandardMessge.Replace("%ProgressDisplay%", enableSpinner ? "block" : "none");
+            strData = formTemplate.Replace("%ProgressDisplay%", enableSpinner ? "block" : "none");
             strData = strData.Replace("%AuthWaiting%", enableSpinner ? "yes" : "no");
             // Error and status are mutually exclusive on the page. A failure blanks the status,
             // and the error is only shown after SetError.

@@ -214,7 +214,7 @@ namespace IxrivexAdfsMfaPlugin
                     this.LogApplicationCreateFailed = false;
                 }
             }
-            catch (Exception ex) 
+            catch (Exception)
             {
             }
 
@@ -414,7 +414,7 @@ namespace IxrivexAdfsMfaPlugin
                     authForm.SetError(FormErrorId);
                 }
             }
-            catch (Exception ex2)
+            catch (Exception)
             {
                 // No handling
             }
@@ -429,7 +429,7 @@ namespace IxrivexAdfsMfaPlugin
                     EventLog.WriteEntry(LogApplication, message, type, eventId);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
